@@ -128,7 +128,7 @@ namespace NortaFen
             }
         }
 
-        private async Task WaitForYouTubeAsync(bool verbose)
+        private async Task ProbeYouTubePayloadWithWarmupAsync(bool verbose)
         {
             Exception lastError = null;
             for (int attempt = 1; attempt <= 2; attempt++)

@@ -21,7 +21,7 @@ namespace NortaFen
         /// relay, and REALITY via jump relay. It returns on the first success, which is marked
         /// good. Otherwise it restores the auto selector and throws TimeoutException.
         /// </summary>
-        private async Task EnsureProtectedYouTubePayloadAsync()
+        private async Task EnsureVideoTransportAsync()
         {
             if (!settings.youtube) { return; }
             Append("Проверяем реальный YouTube payload через выбранный Video transport…");

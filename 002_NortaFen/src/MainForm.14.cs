@@ -22,7 +22,7 @@ namespace NortaFen
 {
     internal sealed partial class MainForm : Form
     {
-        private async Task<bool> VerifyConnectionAfterStart()
+        private async Task<bool> VerifyConnectivityAsync()
         {
             // Waits before probing; the delay reuses the MaxDirectErrorGroupLines value as a
             // millisecond count, so changing that constant also changes this pause.
@@ -217,7 +217,7 @@ namespace NortaFen
             }
         }
 
-        private async Task<string> ProbeHeadlessBrowserAsync(HttpProbeSpec probe)
+        private async Task<string> ProbeBrowserPageAsync(HttpProbeSpec probe)
         {
             string browserPath = FindHeadlessBrowserPath();
             if (string.IsNullOrWhiteSpace(browserPath))
@@ -237,7 +237,7 @@ namespace NortaFen
                 info.FileName = browserPath;
                 // --dump-dom writes the rendered DOM to stdout once loading ends, which is the
                 // only output examined below.
-                info.Arguments = "--headless=new --disable-gpu --disable-quic --no-first-run --no-default-browser-check --disable-background-networking --user-data-dir=" + CommandArgument(profileDir) + " --dump-dom " + CommandArgument(probe.Url);
+                info.Arguments = "--headless=new --disable-gpu --disable-quic --no-first-run --no-default-browser-check --disable-background-networking --user-data-dir=" + PersistentCoreClient.QuoteArgument(profileDir) + " --dump-dom " + PersistentCoreClient.QuoteArgument(probe.Url);
                 info.UseShellExecute = false;
                 info.CreateNoWindow = true;
                 info.RedirectStandardOutput = true;

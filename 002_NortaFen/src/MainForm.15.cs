@@ -144,7 +144,7 @@ namespace NortaFen
         /// when there are no SSH credentials; use SSH when no REALITY endpoint exists; prefer the
         /// relay if it was last good on this network; otherwise choose by a live SSH banner probe.
         /// </summary>
-        private async Task SelectSessionTransportAsync(TransportEndpoint reachable)
+        private async Task SelectInitialSessionTransportAsync(TransportEndpoint reachable)
         {
             if (sessionUseJumpRelay && JumpRelayConfigured())
             {
@@ -193,7 +193,7 @@ namespace NortaFen
                 : "TRANSPORT • FALLBACK • TCP endpoint доступен, но SSH handshake/banner не проходит; используем REALITY/TCP.");
         }
 
-        private async Task<bool> TryFallbackAfterTransportFailureAsync(string reason)
+        private async Task<bool> FallbackFromSshToRealityAsync(string reason)
         {
             // A switch happens only when SSH is the active transport and a REALITY endpoint exists
             // to switch to; otherwise the caller keeps the current state.
@@ -203,80 +203,5 @@ namespace NortaFen
             return await SwitchSessionTransportAsync(true, false, reason, "REALITY/TCP");
         }
 
-        private async Task<bool> SwitchSessionTransportAsync(bool forceReality, bool useJumpRelay, string reason, string label)
-        {
-            try
-            {
-                UpdateState("ПЕРЕКЛЮЧАЕМ. " + label);
-                Append("TRANSPORT • SWITCH • " + label + "; причина: " + reason);
-                AppendAsyncLog("TRANSPORT SWITCH target=" + label + " reason=" + reason);
-
-                StopTransportSupervisor();
-                // Bumping the generation invalidates any in-flight background maintenance for the
-                // old session, which checks this value before reporting.
-                int generation = Interlocked.Increment(ref connectionGeneration);
-                try { UseWaitCursor = true; } catch { }
-                try { await EnsureCoreStoppedAsync(); }
-                finally { try { UseWaitCursor = false; } catch { } }
-                if (generation != connectionGeneration || manualDisconnect || isExiting) return false;
-
-                sessionForceRealityTransport = forceReality;
-                sessionUseJumpRelay = useJumpRelay;
-                transportFallbackTried = true;
-                activeAuxiliarySet = CurrentAuxiliarySet(settings);
-                // Recorded before the start is verified, then again after a passing verify, so a
-                // switch that crashes midway still leaves its choice persisted.
-                RecordLastGoodTransport(useJumpRelay ? "jump-ssh" : (forceReality ? "reality" : "ssh"), activeAuxiliarySet);
-                SaveLocalStateAsync();
-
-                AssetPaths assets = EnsureRuntimeFiles();
-
-                // Both starts are launched before either is awaited, so they run concurrently.
-                Task<bool> personalStart = StartPersonalCoreAsync(assets);
-                Task backendStart = EnsureBackendStartedAsync(assets, false);
-                await personalStart;
-                await backendStart;
-
-                if (generation != connectionGeneration || manualDisconnect || isExiting) return false;
-
-                Append("V2RAY • SWITCH • Запускаем личное запасное ядро " + currentSocksPort + "/" + currentHttpPort + "…");
-                try { await EnsureGeoRoutingAsync(false); } catch { }
-                if (mainMode == "full")
-                {
-                    if (!ActivateWindowsProxy()) throw new IOException("Не удалось назначить системный прокси после переключения runtime.");
-                    Append("SYSTEM • SWITCH • Системный прокси назначен.");
-                    if (settings.killConflicts) ScanConflictSources(true);
-                }
-                else Append("SYSTEM • SWITCH • Режим БЕЗ ПРОКСИ — трафик идёт прямо.");
-
-                bool verified = await VerifyConnectivityAsync();
-                if (verified)
-                {
-                    RecordLastGoodTransport(useJumpRelay ? "jump-ssh" : (forceReality ? "reality" : "ssh"), activeAuxiliarySet);
-                    SaveLocalState();
-                }
-                if (!manualDisconnect && !isExiting && await CoreIsRunningAsync())
-                {
-                    StartTransportSupervisor();
-                    // With verification failing, the link is still shown as connected when at most
-                    // one probe failure was recorded.
-                    SetConnected(verified || lastProbeFailures.Count <= 1);
-                    Append(verified
-                        ? "TRANSPORT • SUCCESS • runtime switched to " + label + "."
-                        : "TRANSPORT • DEGRADED • core switched to " + label + "; checks still need attention.");
-                    return true;
-                }
-                return false;
-            }
-            catch (Exception ex)
-            {
-                Append("ERROR TRANSPORT • switch failed: " + DescribeException(ex));
-                // After any failure the core is stopped on a best-effort basis before reporting
-                // disconnected, so no half-started core is left running.
-                try { await EnsureCoreStoppedAsync(); } catch { }
-                SetDisconnected("Ошибка переключения " + label, null, true);
-                return false;
-            }
-        }
     }
 }

@@ -16,22 +16,11 @@ namespace NortaFen
 {
     internal sealed partial class MainForm : Form
     {
-        private enum ButtonIcon
-        {
-            None = 0,
-            Power = 1,
-            Help = 2,
-            Add = 3,
-            Process = 4,
-            Trash = 5,
-            Logout = 6
-        }
-
         /// <summary>
         /// Returns true only when a switch was actually applied; false on missing credentials,
         /// missing relay config, or when the requested mode already matches the session.
         /// </summary>
-        private async Task<bool> SwitchRealityTransportAsync(bool forceReality, bool useJumpRelay, string reason, string label)
+        private async Task<bool> SwitchSessionTransportAsync(bool forceReality, bool useJumpRelay, string reason, string label)
         {
             if (forceReality)
             {

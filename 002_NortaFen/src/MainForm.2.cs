@@ -46,16 +46,7 @@ internal sealed partial class MainForm : Form {
     }
     private void InitializeTray() {
         ContextMenuStrip menu = new ContextMenuStrip();
-        // A click during a connect that is still running disconnects instead of starting a second
-        // connect. Connect errors are classified into the log rather than escaping the async
-        // handler.
-        trayToggle.Click += async (s, e) => await OperationInBackground(async () => {
-            if (IsConnected() || connectInProgress) await Disconnect(false);
-            else {
-                try { await Connect(true); }
-                catch (Exception ex) { AppendLog(ErrorFormatter.Classify(ex)); }
-            }
-        });
+        trayToggle.Click += TrayToggle_Click;
         ToolStripMenuItem open = new ToolStripMenuItem("Открыть", null, (s, e) => ShowFromTray());
         ToolStripMenuItem about = new ToolStripMenuItem("О программе", null, (s, e) => ShowAbout());
         // isExiting is set before Close(), so it is already true while the closing events run.

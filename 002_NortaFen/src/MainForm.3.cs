@@ -62,7 +62,7 @@ namespace NortaFen {
                 }
                 // The cleaned lines replace the stored domain list on every keystroke. The channel
                 // update is scheduled, not applied at once.
-                this.settings.domains = this.CleanLines(this.domainList.Lines);
+                this.settings.domains = CleanLines(this.domainList.Lines);
                 this.ScheduleLiveDomainApply();
             };
             domainsGroup.Controls.Add(CreateBorderedHost(this.domainList));
@@ -238,7 +238,7 @@ namespace NortaFen {
             this.excludeCidrsBox.ForeColor = BrandDark;
             // Unlike the domain list, excluded addresses are only stored here and no live apply is
             // scheduled.
-            this.excludeCidrsBox.TextChanged += (s, e) => { if (!this.buildingSettingsUi) this.settings.excludeCidrs = this.CleanLines(this.excludeCidrsBox.Lines); };
+            this.excludeCidrsBox.TextChanged += (s, e) => { if (!this.buildingSettingsUi) this.settings.excludeCidrs = CleanLines(this.excludeCidrsBox.Lines); };
             var excludeInput = new Panel {Dock = DockStyle.Fill, BackColor = BrandBorder, Padding = new Padding(1), Margin = System.Windows.Forms.Padding.Empty};
             this.excludeCidrsBox.Dock = DockStyle.Fill;
             excludeInput.Controls.Add(this.excludeCidrsBox);

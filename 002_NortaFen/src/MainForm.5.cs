@@ -36,7 +36,7 @@ namespace NortaFen
         /// Reality. Each one returns once the two video/primary selectors are set, so the order of
         /// the checks decides the precedence.
         /// </summary>
-        private async Task SelectTransportOutboundsAsync(string reason)
+        private async Task SelectVideoPrimaryOutboundsAsync(string reason)
         {
             if (SshTransportEnabled())
             {
@@ -44,7 +44,7 @@ namespace NortaFen
                 // ordinary TCP applications. Without the user's explicit per-site decision the
                 // normal ssh-* selector remains responsible for video, whose final behavior then
                 // follows whether the user has enabled the persistent jump relay.
-                var desiredVideoId = sessionVideoTransportOverrideId ?? settings.selectedEndpointId ?? "";
+                var desiredVideoId = sessionVideoTransportOverrideId ?? settings.transportMode ?? "";
                 // The override is used only if its id exists among the effective endpoints and a
                 // profile is loaded. An unknown id falls through to the shared jump/direct tag.
                 if (!string.IsNullOrWhiteSpace(desiredVideoId) && profile != null && EffectiveEndpoints().Any(x => x != null && string.Equals(x.id, desiredVideoId, StringComparison.OrdinalIgnoreCase)))
@@ -75,7 +75,7 @@ namespace NortaFen
                 return;
             }
 
-            string desired = sessionVideoTransportOverrideId ?? settings.selectedEndpointId ?? "";
+            string desired = sessionVideoTransportOverrideId ?? settings.transportMode ?? "";
             List<TransportEndpoint> ordered = EffectiveEndpoints();
             TransportEndpoint selected = ordered.FirstOrDefault(x => x != null && string.Equals(x.id, desired, StringComparison.OrdinalIgnoreCase));
             // If nothing matches, the selectors keep their previous outbound; this only logs and
@@ -120,31 +120,6 @@ namespace NortaFen
         private static string RawTransportTag(string endpointId)
         {
             return "raw-" + SafeTag(endpointId);
-        }
-
-        /// <summary>
-        /// The PUT body names the outbound by tag, so the tag must exist in the running config.
-        /// Failures are only logged and are never thrown to the caller.
-        /// </summary>
-        private async Task SelectRuntimeOutboundAsync(string selector, string outbound, string reason)
-        {
-            string error = null;
-            // The runtime call is synchronous and runs on the thread pool so the UI thread is not
-            // blocked. The out parameter is assigned inside the lambda, before Task.Run completes.
-            bool ok = await Task.Run(() => TryRuntimeJson(
-                "PUT",
-                "/proxies/" + Uri.EscapeDataString(selector),
-                "{\"name\":\"" + Json(outbound) + "\"}",
-                out error));
-
-            if (ok)
-            {
-                Append("ROUTER • " + selector + " → " + outbound + " • " + reason);
-            }
-            else
-            {
-                Append("ROUTER • не удалось переключить " + selector + " на " + outbound + " • " + error);
-            }
         }
 
         /// <summary>
@@ -202,9 +177,9 @@ namespace NortaFen
         /// settings.selectedEndpointId, and returns the first that accepts a TCP connection within
         /// timeoutMs. Returns null when none answers or the list is empty.
         /// </summary>
-        private async Task<TransportEndpoint> FindReachableEndpointAsync(int timeoutMs)
+        private async Task<TransportEndpoint> FindReachableEndpointByRoleAsync(int timeoutMs)
         {
-            foreach (TransportEndpoint endpoint in OrderedEndpoints(settings.selectedEndpointId))
+            foreach (TransportEndpoint endpoint in OrderedEndpoints(settings.transportMode))
             {
                 using (TcpClient tcp = new TcpClient())
                 {
@@ -238,7 +213,7 @@ namespace NortaFen
         }
         private async Task<TransportEndpoint> FindReachableEndpointForConnectAsync(int timeoutMs)
         {
-            foreach (TransportEndpoint endpoint in OrderedEndpoints(settings.selectedEndpointId))
+            foreach (TransportEndpoint endpoint in OrderedEndpoints(settings.transportMode))
             {
                 using (TcpClient tcp = new TcpClient())
                 {

@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using System.Management;
 using System.Security.Cryptography;
 using System.Windows.Forms;
-using NortaFen.CorporateAgentApplication;
 
 namespace NortaFen {
     /// <summary>

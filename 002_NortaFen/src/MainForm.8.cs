@@ -59,7 +59,7 @@ namespace NortaFen
                 }
             }
 
-            private async Task EnsurePersonalCoreManagedAsync()
+            private async Task PrepareLiveDomainsAsync()
             {
                 // Live mode is reset up front, so any early return or exception leaves the session
                 // in the reconnect-to-apply state.
@@ -123,7 +123,7 @@ namespace NortaFen
                 return helperDomainsSupported;
             }
 
-            private async Task MonitorCoexistWithManagedGatewayAsync(CancellationToken token)
+            private async Task CorporateGatewayMonitorAsync(CancellationToken token)
             {
                 // Два промаха подряд защищают от транзитного сбоя.
                 int confirmations = 0;
@@ -195,7 +195,7 @@ namespace NortaFen
                     return false;
                 }
             }
-            private async Task<bool> ActivateManagedGatewayHandoffAsync(string reason)
+            private async Task<bool> TryEnterCorporateGatewayModeAsync(string reason)
             {
                 ManagedGatewayDescriptor gateway = FindConfiguredManagedGateway();
                 if (gateway == null || !await ProbeManagedGatewayDnsAsync(gateway))
@@ -221,7 +221,7 @@ namespace NortaFen
                 StartCorporateGatewayMonitor();
                 return true;
             }
-            private async Task EnsureFakeIpDnsListenersAsync()
+            private async Task ReportRuntimeReadinessAsync()
             {
                 bool fakeIp = SelectiveFakeIpMode();
                 bool tunUp = false;

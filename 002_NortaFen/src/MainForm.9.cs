@@ -24,7 +24,7 @@ namespace NortaFen
 {
     internal sealed partial class MainForm : Form
     {
-        private async Task ApplyLiveDomainsAsync(List<string> domains, List<string> previousDomains, bool coreWasRunning)
+        private async Task ApplyDomainsLiveAsync(List<string> domains, List<string> previousDomains, bool coreWasRunning)
         {
             try
             {
@@ -116,7 +116,7 @@ namespace NortaFen
             return false;
         }
 
-        private async Task StartPersistentCoreAsync()
+        private async Task StartCoreAsync()
         {
             Append("Шаг 2 из 3 — передаём конфигурацию persistent evleVexCore…");
             CleanupCoreConfig();
@@ -185,7 +185,7 @@ namespace NortaFen
             Append("CORE • READY • sing-box pid " + status.pid + "; configuration accepted by persistent core.");
         }
 
-        private async Task HealthMonitorLoopAsync(CancellationToken token)
+        private async Task HealthMonitorAsync(CancellationToken token)
         {
             int failures = 0;
             int healthyChecks = 0;

@@ -12,7 +12,6 @@ using System.Management;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using NortaFen.CorporateAgentApplication;
 
 namespace NortaFen {
     /// <summary>

@@ -158,7 +158,7 @@ namespace NortaFen
         /// before a quote or the closing quote. For example, a\"b becomes "a\\\"b", and c:\dir\
         /// becomes "c:\dir\\".
         /// </summary>
-        private static string QuoteArgument(string value)
+        internal static string QuoteArgument(string value)
         {
             StringBuilder quoted = new StringBuilder("\"");
             int backslashes = 0;
