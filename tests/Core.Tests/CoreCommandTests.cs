@@ -25,6 +25,9 @@ namespace Core.Tests
 
         public CoreCommandTests()
         {
+            // A server left by another run would receive this test's requests.
+            if (Run("status").Item2.GetProperty("message").GetString() != "Persistent core не запущен.")
+                Run("shutdown");
             string singBox = Path.Combine(CoreDirectory, "sing-box.exe");
             File.Copy(Path.Combine(Root, "stubs", "sing-box", "sing-box.py"), singBox, true);
             File.SetUnixFileMode(singBox, (UnixFileMode)0x1ED);
