@@ -93,15 +93,21 @@ namespace NortaFen
             }
             if (dropped > 0) entries.Add(new UiLogEntry("WARN Журнал перегружен: пропущено строк: " + dropped, DateTime.Now));
             if (entries.Count == 0) return;
+            // Consecutive lines of one colour and font are written as one run, so a burst of
+            // lines costs one append.
+            StringBuilder run = new StringBuilder();
+            Color runColor = BrandDark;
+            Font runFont = log.Font;
             foreach (UiLogEntry entry in entries)
             {
-                string text = entry.Text.Length == 0 ? "" : entry.Time.ToString("HH:mm:ss") + "  " + entry.Text;
-                int start = log.TextLength;
-                log.AppendText(text + "\n");
-                log.Select(start, text.Length);
-                log.SelectionColor = LogLineColor(entry.Text);
-                log.SelectionFont = entry.Text.StartsWith("=====", StringComparison.Ordinal) ? logBoldFont : log.Font;
+                Color color = LogLineColor(entry.Text);
+                Font font = entry.Text.StartsWith("=====", StringComparison.Ordinal) ? logBoldFont : log.Font;
+                if (run.Length > 0 && (color != runColor || font != runFont)) WriteLogRun(run, runColor, runFont);
+                runColor = color;
+                runFont = font;
+                run.Append(entry.Text.Length == 0 ? "" : entry.Time.ToString("HH:mm:ss") + "  " + entry.Text).Append('\n');
             }
+            WriteLogRun(run, runColor, runFont);
             if (log.TextLength > MaxVisibleLogChars)
             {
                 log.Select(0, log.TextLength - RetainedLogChars);
@@ -109,6 +115,16 @@ namespace NortaFen
             }
             log.SelectionStart = log.TextLength;
             log.ScrollToCaret();
+        }
+
+        private void WriteLogRun(StringBuilder run, Color color, Font font)
+        {
+            int start = log.TextLength;
+            log.AppendText(run.ToString());
+            log.Select(start, run.Length);
+            log.SelectionColor = color;
+            log.SelectionFont = font;
+            run.Clear();
         }
 
         private static Color LogLineColor(string text)

@@ -38,6 +38,9 @@ namespace NortaFen
             trayToggle = new ToolStripMenuItem("Подключить");
             log = new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, BorderStyle = BorderStyle.None, BackColor = Color.White, Font = new Font("Consolas", 9F), WordWrap = false };
             logBoldFont = new Font(log.Font, FontStyle.Bold);
+            // Formatting written before the box has a handle is lost when the handle is created
+            // under Mono, so the handle exists before the first line.
+            log.Handle.ToString();
             logLevelCombo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 120, Margin = new Padding(0, 6, 12, 0) };
             logClearButton = CreateSecondaryButton("Очистить");
             logCopyButton = CreateSecondaryButton("Копировать");

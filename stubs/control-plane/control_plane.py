@@ -5,7 +5,8 @@ Serves the control-plane protocol on 127.0.0.1: e-mail sign-in (the "mail" is a 
 confirmation link on stdout), the signed profile envelope, and device inventory posts (logged).
 It makes its RSA key pair at start and writes bootstrap.json where told. It also listens on the
 profile's VPN endpoints and answers with an SSH banner, so the client's TCP and SSH probes reach
-it; it carries no VPN traffic. Sessions live in memory only.
+it; it carries no VPN traffic. Device sessions are kept in control-plane-sessions.json beside
+bootstrap.json, so a restart of the stand-in keeps the client signed in.
 
 usage: control_plane.py PORT --bootstrap FILE [--profile FILE] [--deny EMAIL ...] [--ttl SECONDS]
 """
@@ -42,7 +43,8 @@ class ControlPlane:
         self.key = rsa.generate_private_key(public_exponent=65537, key_size=2048)
         self.profile_text = Path(args.profile).read_text(encoding="utf-8")
         self.flows = {}
-        self.sessions = {}
+        self.state = Path(args.bootstrap).with_name("control-plane-sessions.json")
+        self.sessions = json.loads(self.state.read_text(encoding="utf-8")) if self.state.exists() else {}
         self.lock = threading.Lock()
         self.url = "http://127.0.0.1:%d" % args.port
 
@@ -139,6 +141,7 @@ def handler(plane):
                         return self.reply(200, {"status": flow["status"]})
                     token = secrets.token_urlsafe(32)
                     plane.sessions[token] = {"email": flow["email"], "device_uid": flow["device_uid"]}
+                    plane.state.write_text(json.dumps(plane.sessions), encoding="utf-8")
                     del plane.flows[flow["id"]]
                 name = flow["email"].split("@")[0]
                 return self.reply(200, {"status": "approved", "device_uid": flow["device_uid"], "device_token": token,

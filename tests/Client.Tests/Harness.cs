@@ -37,15 +37,17 @@ namespace Client.Tests
 
         internal static void Reset()
         {
+            // A core server left by an earlier test would be attached to instead of started.
+            if (!Core("status").Contains("Persistent core не запущен.")) Core("shutdown");
             foreach (string dir in new[] { AppData, CoreData })
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
-            foreach (string file in new[] { "bootstrap.json", "restricted-russia.txt" })
+            foreach (string file in new[] { "bootstrap.json", "control-plane-sessions.json", "restricted-russia.txt" })
                 File.Delete(Path.Combine(BinDir, file));
         }
 
         internal static string Core(string arguments)
         {
-            var start = new ProcessStartInfo(CoreExe, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+            var start = new ProcessStartInfo(CoreExe, arguments) { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = System.Text.Encoding.UTF8 };
             using (Process process = Process.Start(start))
             {
                 // A server that this command starts inherits stdout, so only the reply line is read.

@@ -97,12 +97,12 @@ namespace Client.Tests
             File.WriteAllLines(Path.Combine(Env.BinDir, "restricted-russia.txt"), new[] { "# comment", "10.1.2.3", "192.0.2.0/24", "Blocked.Example", "not a domain", "" });
             using (var host = new FormHost(false))
             {
-            var form = host.Form;
-            var routes = (RestrictedRouteSet)Priv.Call(form, "LoadRestrictedRoutes");
-            Assert.Equal(new[] { "10.1.2.3/32", "192.0.2.0/24" }, routes.Networks);
-            Assert.Equal(new[] { "blocked.example" }, routes.Domains);
-            File.Delete(Path.Combine(Env.BinDir, "restricted-russia.txt"));
-            Assert.Empty(((RestrictedRouteSet)Priv.Call(form, "LoadRestrictedRoutes")).Domains);
+                var form = host.Form;
+                var routes = (RestrictedRouteSet)Priv.Call(form, "LoadRestrictedRoutes");
+                Assert.Equal(new[] { "10.1.2.3/32", "192.0.2.0/24" }, routes.Networks);
+                Assert.Equal(new[] { "blocked.example" }, routes.Domains);
+                File.Delete(Path.Combine(Env.BinDir, "restricted-russia.txt"));
+                Assert.Empty(((RestrictedRouteSet)Priv.Call(form, "LoadRestrictedRoutes")).Domains);
             }
         }
 
@@ -110,30 +110,32 @@ namespace Client.Tests
         public void LogCountsDroppedLinesAndKeepsTheTail()
         {
             using (var host = new FormHost(false))
-            host.Run(form =>
-            {
-            var log = (RichTextBox)Priv.Get(form, "log");
-            Priv.Call(form, "FlushPendingLog");
-            for (int i = 0; i < 5003; i++) Priv.Call(form, "Append", "line " + i);
-            Priv.Call(form, "FlushPendingLog");
-            Assert.Contains("WARN Журнал перегружен: пропущено строк: 3", log.Text);
-            Assert.DoesNotContain("line 5000", log.Text);
+                host.Run(form =>
+                {
+                    var log = (RichTextBox)Priv.Get(form, "log");
+                    Priv.Call(form, "FlushPendingLog");
+                    log.Clear();
+                    string block = new string('x', 1000);
+                    for (int i = 0; i < 450; i++) Priv.Call(form, "Append", "OK " + i + " " + block);
+                    Priv.Call(form, "FlushPendingLog");
+                    Assert.InRange(log.TextLength, 290000, 300000);
+                    Assert.EndsWith("OK 449 " + block + "\n", log.Text);
 
-            string block = new string('x', 1000);
-            for (int i = 0; i < 450; i++) Priv.Call(form, "Append", "OK " + i + " " + block);
-            Priv.Call(form, "FlushPendingLog");
-            Assert.InRange(log.TextLength, 290000, 300000);
-            Assert.EndsWith("OK 449 " + block + "\n", log.Text);
-            log.Clear();
-            Priv.Call(form, "Append", "ERROR broken");
-            Priv.Call(form, "Append", "OK fine");
-            Priv.Call(form, "FlushPendingLog");
-            log.Select(log.Text.IndexOf("ERROR", StringComparison.Ordinal), 1);
-            Assert.Equal(System.Drawing.Color.FromArgb(214, 69, 80).ToArgb(), log.SelectionColor.ToArgb());
-            log.Select(log.Text.IndexOf("OK fine", StringComparison.Ordinal), 1);
-            Assert.Equal(System.Drawing.Color.FromArgb(9, 153, 121).ToArgb(), log.SelectionColor.ToArgb());
-            return null;
-            });
+                    log.Clear();
+                    for (int i = 0; i < 5003; i++) Priv.Call(form, "Append", "line " + i);
+                    Priv.Call(form, "FlushPendingLog");
+                    Assert.Contains("WARN Журнал перегружен: пропущено строк: 3", log.Text);
+                    Assert.DoesNotContain("line 5000", log.Text);
+                    log.Clear();
+                    Priv.Call(form, "Append", "ERROR broken");
+                    Priv.Call(form, "Append", "OK fine");
+                    Priv.Call(form, "FlushPendingLog");
+                    log.Select(log.Text.IndexOf("ERROR", StringComparison.Ordinal), 1);
+                    Assert.Equal(System.Drawing.Color.FromArgb(214, 69, 80).ToArgb(), log.SelectionColor.ToArgb());
+                    log.Select(log.Text.IndexOf("OK fine", StringComparison.Ordinal), 1);
+                    Assert.Equal(System.Drawing.Color.FromArgb(9, 153, 121).ToArgb(), log.SelectionColor.ToArgb());
+                    return null;
+                });
         }
 
         [Fact]
@@ -141,24 +143,24 @@ namespace Client.Tests
         {
             using (var host = new FormHost(false))
             {
-            var form = host.Form;
-            host.Run(f => { ((Timer)Priv.Get(f, "coreActivityTimer")).Stop(); ((List<string>)Priv.Get(f, "activityProxyDomains")).Add("youtube.com"); return null; });
-            Directory.CreateDirectory(Env.CoreData);
-            string coreLog = Path.Combine(Env.CoreData, "core.log");
-            File.WriteAllText(coreLog, "ERROR[0001] outbound/direct[direct]: dial tcp 192.0.2.1:443: connection refused\n"
-                + "ERROR[0001] outbound/direct[direct]: dial tcp 192.0.2.2:443: i/o timeout\n"
-                + "INFO[0001] inbound/tun[tun-in]: inbound connection to www.youtube.com:443\n"
-                + "INFO[0001] inbound/tun[tun-in]: inbound connection to www.youtube.com:443\n"
-                + "ERROR[0001] outbound/direct[direct]: dial tcp 192.0.2.3:443: refused\nINFO[0002] unfinished");
-            host.Run(f => Priv.Call(f, "ReadCoreActivity"));
-            Thread.Sleep(1400);
-            File.AppendAllText(coreLog, " line\n");
-            host.Run(f => Priv.Call(f, "ReadCoreActivity"));
-            string text = host.Log;
-            Assert.Contains("WARN DIRECT • ошибок прямых соединений: 3; первая: ERROR[0001] outbound/direct[direct]: dial tcp 192.0.2.1:443", text);
-            Assert.Equal(3, ((string)Priv.Get(form, "lastDirectErrorGroupText")).Split('\n').Length);
-            Assert.Single(text.Split('\n').Where(x => x.EndsWith("ACTIVITY • www.youtube.com")));
-            Assert.Equal("", Priv.Get(form, "coreActivityPartial"));
+                var form = host.Form;
+                host.Run(f => { ((Timer)Priv.Get(f, "coreActivityTimer")).Stop(); ((List<string>)Priv.Get(f, "activityProxyDomains")).Add("youtube.com"); return null; });
+                Directory.CreateDirectory(Env.CoreData);
+                string coreLog = Path.Combine(Env.CoreData, "core.log");
+                File.WriteAllText(coreLog, "ERROR[0001] outbound/direct[direct]: dial tcp 192.0.2.1:443: connection refused\n"
+                    + "ERROR[0001] outbound/direct[direct]: dial tcp 192.0.2.2:443: i/o timeout\n"
+                    + "INFO[0001] inbound/tun[tun-in]: inbound connection to www.youtube.com:443\n"
+                    + "INFO[0001] inbound/tun[tun-in]: inbound connection to www.youtube.com:443\n"
+                    + "ERROR[0001] outbound/direct[direct]: dial tcp 192.0.2.3:443: refused\nINFO[0002] unfinished");
+                host.Run(f => Priv.Call(f, "ReadCoreActivity"));
+                Thread.Sleep(1400);
+                File.AppendAllText(coreLog, " line\n");
+                host.Run(f => Priv.Call(f, "ReadCoreActivity"));
+                string text = host.Log;
+                Assert.Contains("WARN DIRECT • ошибок прямых соединений: 3; первая: ERROR[0001] outbound/direct[direct]: dial tcp 192.0.2.1:443", text);
+                Assert.Equal(3, ((string)Priv.Get(form, "lastDirectErrorGroupText")).Split('\n').Length);
+                Assert.Single(text.Split('\n').Where(x => x.EndsWith("ACTIVITY • www.youtube.com")));
+                Assert.Equal("", Priv.Get(form, "coreActivityPartial"));
             }
         }
     }
