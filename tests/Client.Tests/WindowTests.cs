@@ -115,11 +115,11 @@ namespace Client.Tests
                     var log = (RichTextBox)Priv.Get(form, "log");
                     Priv.Call(form, "FlushPendingLog");
                     log.Clear();
-                    string block = new string('x', 1000);
-                    for (int i = 0; i < 450; i++) Priv.Call(form, "Append", "OK " + i + " " + block);
+                    string block = new string('x', 90);
+                    for (int i = 0; i < 4200; i++) Priv.Call(form, "Append", "OK " + i + " " + block);
                     Priv.Call(form, "FlushPendingLog");
                     Assert.InRange(log.TextLength, 290000, 300000);
-                    Assert.EndsWith("OK 449 " + block + "\n", log.Text);
+                    Assert.EndsWith("OK 4199 " + block + "\n", log.Text);
 
                     log.Clear();
                     for (int i = 0; i < 5003; i++) Priv.Call(form, "Append", "line " + i);
