@@ -136,7 +136,10 @@ namespace NortaFen
             Append("ACCOUNT • " + text);
         }
 
-        async Task<TResponse> PostJsonAsync<TRequest, TResponse>(HttpClient http, string url, TRequest body, CancellationToken token)
+        /// <summary>
+        /// POSTs body as JSON and returns the reply's bytes; a non-2xx reply throws with its body.
+        /// </summary>
+        static async Task<byte[]> PostJsonAsync<TRequest>(HttpClient http, string url, TRequest body, CancellationToken token)
         {
             using (ByteArrayContent content = new ByteArrayContent(JsonBytes(body)))
             {
@@ -146,7 +149,7 @@ namespace NortaFen
                     byte[] reply = await response.Content.ReadAsByteArrayAsync();
                     if (!response.IsSuccessStatusCode)
                         throw new HttpRequestException("HTTP " + (int)response.StatusCode + " " + Encoding.UTF8.GetString(reply));
-                    return ReadJsonBytes<TResponse>(reply);
+                    return reply;
                 }
             }
         }
@@ -177,18 +180,18 @@ namespace NortaFen
             {
                 using (HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) })
                 {
-                    AuthStartResponse started = await PostJsonAsync<EmailAuthStartRequest, AuthStartResponse>(http, url + "/v1/auth/email/start", new EmailAuthStartRequest
+                    AuthStartResponse started = ReadJsonBytes<AuthStartResponse>(await PostJsonAsync(http, url + "/v1/auth/email/start", new EmailAuthStartRequest
                     {
                         deviceUid = deviceUid, appVersion = appVersion, deviceName = Environment.MachineName,
                         osVersion = Environment.OSVersion.ToString(), email = email
-                    }, cts.Token);
+                    }, cts.Token));
                     ShowAccountMessage("Письмо отправлено на " + email + ". Откройте ссылку из письма — вход завершится автоматически.");
                     DateTime deadline = DateTime.UtcNow.AddSeconds(Math.Max(1, started.expiresIn));
                     while (DateTime.UtcNow < deadline)
                     {
                         await Task.Delay(TimeSpan.FromSeconds(Math.Max(1, started.pollInterval)), cts.Token);
-                        AuthClaimResponse claim = await PostJsonAsync<AuthClaimRequest, AuthClaimResponse>(http, url + "/v1/auth/email/claim",
-                            new AuthClaimRequest { flowId = started.flowId, claimToken = started.claimToken }, cts.Token);
+                        AuthClaimResponse claim = ReadJsonBytes<AuthClaimResponse>(await PostJsonAsync(http, url + "/v1/auth/email/claim",
+                            new AuthClaimRequest { flowId = started.flowId, claimToken = started.claimToken }, cts.Token));
                         if (claim.status == "pending") continue;
                         if (claim.status != "approved")
                         {
@@ -254,12 +257,9 @@ namespace NortaFen
             {
                 DeviceInventory inventory = await Task.Run(() => CollectDeviceInventory());
                 using (HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) })
-                using (ByteArrayContent content = new ByteArrayContent(JsonBytes(inventory)))
                 {
                     http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", deviceSession.deviceToken);
-                    content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-                    using (HttpResponseMessage response = await http.PostAsync(bootstrap.controlPlaneUrl.TrimEnd('/') + "/v1/devices/inventory", content))
-                        response.EnsureSuccessStatusCode();
+                    await PostJsonAsync(http, bootstrap.controlPlaneUrl.TrimEnd('/') + "/v1/devices/inventory", inventory, CancellationToken.None);
                 }
                 inventorySentThisRun = true;
                 Append("ACCOUNT • сведения об устройстве отправлены.");

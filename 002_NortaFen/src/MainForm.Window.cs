@@ -240,8 +240,7 @@ namespace NortaFen
             var inner = new Panel { Dock = DockStyle.Fill, BackColor = BrandSurface, Padding = new Padding(10, 10, 10, 0) };
             box.Dock = DockStyle.Top;
             inner.Controls.Add(box);
-            Panel host = CreateBorderedHost(inner);
-            return host;
+            return CreateBorderedHost(inner);
         }
 
         private Label CreateBrandMark(float size)
