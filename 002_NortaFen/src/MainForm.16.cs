@@ -22,6 +22,7 @@ namespace NortaFen
         /// </summary>
         private async Task<bool> SwitchSessionTransportAsync(bool forceReality, bool useJumpRelay, string reason, string label)
         {
+            if (manualDisconnect || isExiting) return false;
             if (forceReality)
             {
                 if (!HasUsableRealityEndpoint()) return false;

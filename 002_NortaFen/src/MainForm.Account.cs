@@ -186,6 +186,7 @@ namespace NortaFen
                         osVersion = Environment.OSVersion.ToString(), email = email
                     }, cts.Token));
                     ShowAccountMessage("Письмо отправлено на " + email + ". Откройте ссылку из письма — вход завершится автоматически.");
+                    accountEmailButton.Enabled = true;
                     DateTime deadline = DateTime.UtcNow.AddSeconds(Math.Max(1, started.expiresIn));
                     while (DateTime.UtcNow < deadline)
                     {

@@ -201,7 +201,8 @@ namespace NortaFen
             domainApplyTimer.Stop();
             CancelHealthMonitor();
             if (authCts != null) authCts.Cancel();
-            PersistSettingsQuiet();
+            try { SaveSettings(); }
+            catch (Exception ex) { Append("WARN Не удалось сохранить settings.json: " + ex.Message); }
             tray.Visible = false;
             coreJob.Dispose();
         }

@@ -19,6 +19,7 @@ namespace Client.Tests
         {
             host.Run(f => ((TextBox)Priv.Get(f, "accountEmailBox")).Text = email);
             var login = (System.Threading.Tasks.Task)host.Run(f => Priv.Call(f, "EmailLoginAsync"));
+            Env.Until(() => plane.Output.Contains("MAIL to " + email), 20000, "the sign-in mail");
             plane.OpenMailLink();
             Assert.True(login.Wait(60000), "the sign-in did not finish");
         }
@@ -37,7 +38,12 @@ namespace Client.Tests
                     Assert.Equal("E-mail указан неверно: not-an-email", host.Run(f => ((Label)Priv.Get(f, "accountStatusLabel")).Text));
                     Assert.DoesNotContain("/v1/auth/email/start", plane.Output);
 
+                    // A mistyped address can be corrected while the first link is awaited.
+                    host.Run(f => ((TextBox)Priv.Get(f, "accountEmailBox")).Text = "typo@example.org");
+                    var first = (System.Threading.Tasks.Task)host.Run(f => Priv.Call(f, "EmailLoginAsync"));
+                    Env.Until(() => (bool)host.Run(f => ((Control)Priv.Get(f, "accountEmailButton")).Enabled), 20000, "the sign-in button");
                     SignIn(host, plane, "user@example.org");
+                    Assert.True(first.Wait(20000), "the first sign-in was not cancelled");
                     Assert.True(File.Exists(SessionFile));
                     Assert.Equal("Вы вошли: user (user@example.org)", host.Run(f => ((Label)Priv.Get(f, "accountStatusLabel")).Text));
                     Assert.StartsWith("Stand-in VPS  •  3 транспорта", (string)host.Run(f => ((Label)Priv.Get(f, "endpoint")).Text));

@@ -38,13 +38,15 @@ namespace Client.Tests
                     Assert.Contains("\"server\":\"127.0.0.1\",\"server_port\":18444", config);
                     Assert.Contains("\"youtube.com\"", config);
 
-                    // The background verification may switch selectors too; it ends before the switch below.
-                    Env.Until(() => host.Log.Contains("VERIFY • DEGRADED") || host.Log.Contains("VERIFY • PASS"), 120000, "the background verification");
                     host.Await("SelectRuntimeOutboundAsync", "proxy-web", "raw-vk", "test");
                     using (var web = new WebClient())
                         Assert.Contains("\"now\": \"raw-vk\"", web.DownloadString("http://127.0.0.1:19090/proxies/proxy-web"));
 
+                    // The background verification is still probing; its transport switch must not undo the disconnect.
+                    Assert.DoesNotContain("video path check failed", host.Log);
                     host.Await("ToggleAsync", "кнопка");
+                    Assert.Contains("Отключено", host.Status);
+                    Env.Until(() => host.Log.Contains("video path check failed"), 120000, "the background verification");
                     Assert.Contains("Отключено", host.Status);
                     Assert.Contains("\"running\":false", Env.Core("status"));
                 }

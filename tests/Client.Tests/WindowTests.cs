@@ -51,7 +51,7 @@ namespace Client.Tests
                     ((CheckBox)Priv.Get(f, "chkKillConflicts")).Checked = true;
                     ((TextBox)Priv.Get(f, "excludeCidrsBox")).Text = "203.0.113.10\r\n10.10.0.0/16";
                     ((ComboBox)Priv.Get(f, "logLevelCombo")).SelectedIndex = 0;
-                    Priv.Call(f, "SaveSettings");
+                    ((NotifyIcon)Priv.Get(f, "tray")).ContextMenuStrip.Items.Cast<ToolStripItem>().Single(x => x.Text == "Выход").PerformClick();
                     return null;
                 });
             }

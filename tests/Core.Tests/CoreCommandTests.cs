@@ -61,6 +61,20 @@ namespace Core.Tests
         }
 
         [Fact]
+        public void StartTakesAConfigurationPathRelativeToTheCallersFolder()
+        {
+            string config = WriteConfig("a.json", "raw-a");
+            var (code, first) = RunIn(dataHome, "start", "--config", "a.json");
+            Assert.Equal(0, code);
+            Assert.True(first.GetProperty("running").GetBoolean());
+            Assert.Equal(Sha256(config), first.GetProperty("config_hash").GetString());
+
+            var (_, again) = RunIn(dataHome, "start", "--config", "a.json");
+            Assert.Contains("уже работает с этой конфигурацией", again.GetProperty("message").GetString());
+            Assert.Equal(first.GetProperty("pid").GetInt32(), again.GetProperty("pid").GetInt32());
+        }
+
+        [Fact]
         public async Task SelectSwitchesTheSelectorAndRefusesANonMember()
         {
             Run("start", "--config", WriteConfig("a.json", "raw-a"));
@@ -109,10 +123,16 @@ namespace Core.Tests
 
         private (int, JsonElement) Run(params string[] args)
         {
+            return RunIn(Root, args);
+        }
+
+        private (int, JsonElement) RunIn(string workingDirectory, params string[] args)
+        {
             var start = new ProcessStartInfo(Path.Combine(CoreDirectory, "evleVexCore"))
             {
                 UseShellExecute = false,
-                RedirectStandardOutput = true
+                RedirectStandardOutput = true,
+                WorkingDirectory = workingDirectory
             };
             foreach (string arg in args)
                 start.ArgumentList.Add(arg);
