@@ -64,6 +64,7 @@ namespace NortaFen
                 // start, so the switch still completes but the core process is replaced.
                 if (switchFailure != null)
                 {
+                    if (manualDisconnect || isExiting) return false;
                     // Укажем реальную причину, а не оставляем blank system error.
                     // Потом fallback через полный rebuild, но лог будет честно
                     // показывать, почему live selector path не сработал.
@@ -79,6 +80,7 @@ namespace NortaFen
             // Runs on every path, including the fallback rebuild, so readiness is always reported
             // before the connection is marked as pending verification.
             await ReportRuntimeReadinessAsync();
+            if (manualDisconnect || isExiting) return false;
             SetConnectedPendingVerification();
             Append(runtimeSwitched
                 ? "TRANSPORT • SWITCHED • " + label + " • live selector; sing-box pid не изменился, FakeIP/TUN сохранены."
