@@ -37,6 +37,7 @@ case "${1:-}" in
     core)
         shift
         build_core
+        cd "$OLDPWD"  # the caller's folder, for relative --config paths
         exec "$CORE_DIR/evleVexCore" "$@"
         ;;
     client)
