@@ -19,8 +19,7 @@ namespace Client.Tests
         {
             host.Run(f => ((TextBox)Priv.Get(f, "accountEmailBox")).Text = email);
             var login = (System.Threading.Tasks.Task)host.Run(f => Priv.Call(f, "EmailLoginAsync"));
-            Env.Until(() => plane.Output.Contains("MAIL to " + email), 20000, "the sign-in mail");
-            plane.OpenMailLink();
+            plane.OpenMailLink(email);
             Assert.True(login.Wait(60000), "the sign-in did not finish");
         }
 

@@ -220,12 +220,12 @@ namespace Client.Tests
         internal string Output { get { lock (output) return string.Join("\n", output); } }
 
         /// <summary>
-        /// Opens the confirmation link of the last "mail", as the user would.
+        /// Opens the confirmation link of the last "mail" to email, as the user would.
         /// </summary>
-        internal void OpenMailLink()
+        internal void OpenMailLink(string email)
         {
-            Env.Until(() => Output.Contains("MAIL to"), 20000, "the sign-in mail");
-            string line = Output.Substring(Output.LastIndexOf("MAIL to", StringComparison.Ordinal));
+            Env.Until(() => Output.Contains("MAIL to " + email), 20000, "the sign-in mail");
+            string line = Output.Substring(Output.LastIndexOf("MAIL to " + email, StringComparison.Ordinal));
             string link = line.Substring(line.IndexOf("http", StringComparison.Ordinal)).Split('\n')[0].Trim();
             using (var web = new WebClient()) web.DownloadString(link);
         }
