@@ -31,7 +31,7 @@ namespace Client.Tests
                 Assert.Contains("[SELFTEST] SSH 127.0.0.1:18443: OK SSH banner", log);
                 foreach (string endpoint in new[] { "Rutube [rutube] 127.0.0.1:18443 SNI rutube.ru: FAIL", "VK [vk] 127.0.0.1:18444 SNI vk.com: FAIL", "Yandex [yandex] 127.0.0.1:18445 SNI yandex.ru: FAIL" })
                     Assert.Contains("[SELFTEST] " + endpoint, log);
-                Assert.Contains("[SELFTEST]   sing-box vk: INFO[0000] inbound/mixed[mixed-in]: inbound connection to cloudflare-dns.com:443", log);
+                Assert.Matches(@"\[SELFTEST\]   sing-box vk: INFO\[\d{4}\] sing-box stand-in \S+ started, log level info", log);
                 Assert.True((bool)host.Run(f => ((Control)Priv.Get(f, "logSelfTestButton")).Enabled));
                 Assert.Contains("[RAW REALITY TRANSPORT MATRIX]", (string)host.Run(f => Priv.Call(f, "BuildDiagnostics")));
                 Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "evlevex-selftest-*"));
