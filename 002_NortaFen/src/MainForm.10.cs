@@ -46,6 +46,7 @@ namespace NortaFen
                     if (token.IsCancellationRequested || manualDisconnect || isExiting) return false;
 
                     Exception lastError = null;
+                    bool connectBegun = false;
                     try
                     {
                         // The probe runs before any core restart, so a running core is only
@@ -75,9 +76,9 @@ namespace NortaFen
                             await StopCoreAsync("контролируемый restart авто-переподключения");
                         }
                         // If another connect is already in progress, this loop gives way to it
-                        // rather than racing it. The finally below still clears connectInProgress
-                        // on this path.
-                        if (!TryBeginConnect())
+                        // rather than racing it, and leaves that connect's guard set.
+                        connectBegun = TryBeginConnect();
+                        if (!connectBegun)
                         {
                             Append("WARN Соединение уже устанавливается — прерываем авто-переподключение.");
                             return false;
@@ -130,8 +131,8 @@ namespace NortaFen
                     finally
                     {
                         // This runs on every exit from the try, including the early returns, so
-                        // the connect guard never stays set.
-                        connectInProgress = false;
+                        // the connect guard that this loop set never stays set.
+                        if (connectBegun) connectInProgress = false;
                     }
 
                     if (lastError != null)

@@ -44,7 +44,7 @@ namespace NortaFen
                 // ordinary TCP applications. Without the user's explicit per-site decision the
                 // normal ssh-* selector remains responsible for video, whose final behavior then
                 // follows whether the user has enabled the persistent jump relay.
-                var desiredVideoId = sessionVideoTransportOverrideId ?? settings.transportMode ?? "";
+                var desiredVideoId = sessionVideoTransportOverrideId ?? "";
                 // The override is used only if its id exists among the effective endpoints and a
                 // profile is loaded. An unknown id falls through to the shared jump/direct tag.
                 if (!string.IsNullOrWhiteSpace(desiredVideoId) && profile != null && EffectiveEndpoints().Any(x => x != null && string.Equals(x.id, desiredVideoId, StringComparison.OrdinalIgnoreCase)))
@@ -86,22 +86,24 @@ namespace NortaFen
                 return;
             }
 
+            // Ordinary traffic stays on the endpoint the user selected; only the video selector
+            // follows the override.
+            TransportEndpoint primary = ordered.FirstOrDefault(x => x != null && string.Equals(x.id, settings.transportMode, StringComparison.OrdinalIgnoreCase)) ?? selected;
             string tag = RawTransportTag(selected.id);
             string mode = string.IsNullOrWhiteSpace(settings.transportMode) ? "auto" : settings.transportMode;
             bool manual = !string.Equals(mode, "auto", StringComparison.OrdinalIgnoreCase);
             string manualReason = manual ? " • транспорт выбран вручную" : " • транспорт выбран вручную или автоматически";
             // The note about a separate video key appears only when the override is set and names
-            // a different endpoint than the one selected. Both selectors still receive the same
-            // tag.
-            string videoReason = sessionVideoTransportOverrideId != null && !string.Equals(sessionVideoTransportOverrideId, selected.id, StringComparison.OrdinalIgnoreCase)
+            // a different endpoint than the one selected, which then keeps the primary selector.
+            string videoReason = sessionVideoTransportOverrideId != null && !string.Equals(sessionVideoTransportOverrideId, primary.id, StringComparison.OrdinalIgnoreCase)
                 ? " • онлайн-встречи через отдельный видеоключ"
                 : " • онлайн-встречи через выбранный ключ";
 
-            await SelectRuntimeOutboundAsync("reality-primary", tag, Reason(reason) + manualReason + " • обычный трафик автоматически перейдёт на другой ключ, если этот перестанет отвечать");
+            await SelectRuntimeOutboundAsync("reality-primary", RawTransportTag(primary.id), Reason(reason) + manualReason + " • обычный трафик автоматически перейдёт на другой ключ, если этот перестанет отвечать");
             await SelectRuntimeOutboundAsync("reality-video", tag, Reason(reason) + videoReason);
             if (manual)
             {
-                Append("TRANSPORTS • Web/AI принудительно идут через " + selected.name + ". При проблемах с сетью/DPI/провайдером PAC переводит им трафик напрямую, а остальное возвращается в браузер.");
+                Append("TRANSPORTS • Web/AI принудительно идут через " + primary.name + ". При проблемах с сетью/DPI/провайдером PAC переводит им трафик напрямую, а остальное возвращается в браузер.");
             }
         }
 

@@ -188,7 +188,7 @@ namespace NortaFen
                         {
                             // If no endpoint answers, the timeout exception is caught below and
                             // the state falls back to active-unverified.
-                            var endpoint = await FindReachableEndpointForConnectAsync(MaxPendingLogLines);
+                            var endpoint = await FindReachableEndpointForConnectAsync(5000);
                             if (endpoint == null)
                                 throw new TimeoutException("Ни один transport endpoint не отвечает по TCP (5 с).");
                             await SelectInitialSessionTransportAsync(endpoint);

@@ -147,6 +147,7 @@ namespace NortaFen
                             confirmations = 0;
                             continue;
                         }
+                        confirmations = 0;
                         Append("WARN COEXIST • GUARD • personal core неожиданно активен и пока не остановлен; повторим защитную проверку.");
                         continue;
                     }

@@ -235,7 +235,7 @@ namespace NortaFen {
                 Exception startError = null;
                 try {
                     Append("Шаг 1 из 3 — проверяем TCP до transport endpoint…");
-                    TransportEndpoint selected = await FindReachableEndpointForConnectAsync(MaxPendingLogLines).ConfigureAwait(true);
+                    TransportEndpoint selected = await FindReachableEndpointForConnectAsync(5000).ConfigureAwait(true);
                     // A null result means no endpoint accepted TCP in time. The TimeoutException
                     // routes it to the shared failure path below.
                     if (selected == null) throw new TimeoutException("Ни один transport endpoint не отвечает по TCP (5 с).");

@@ -199,6 +199,14 @@ namespace NortaFen
             process.StartInfo = start;
             if (!process.Start())
                 throw new InvalidOperationException("Не удалось запустить evleVexCore.exe.");
+            // Both streams are drained from the start, so a helper that writes more than a pipe
+            // buffer is not blocked before it exits; the first line of each is kept.
+            TaskCompletionSource<string> stdoutLine = new TaskCompletionSource<string>();
+            TaskCompletionSource<string> stderrLine = new TaskCompletionSource<string>();
+            process.OutputDataReceived += delegate (object sender, DataReceivedEventArgs e) { stdoutLine.TrySetResult(e.Data ?? ""); };
+            process.ErrorDataReceived += delegate (object sender, DataReceivedEventArgs e) { stderrLine.TrySetResult(e.Data ?? ""); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
 
             // On timeout the process is killed and disposed before the exception is thrown, so no
             // helper is left running. Kill errors are ignored because the process may already have
@@ -212,10 +220,10 @@ namespace NortaFen
                 process.Dispose();
                 throw new TimeoutException("evleVexCore не ответил за " + timeoutMs + " мс.");
             }
-            // Only the first line of each stream is read, under its own time limit. A reply split
+            // Only the first line of each stream is kept, under its own time limit. A reply split
             // across lines would therefore be rejected as invalid JSON.
-            string stdout = ReadLineBounded(process.StandardOutput, 3000);
-            string stderr = ReadLineBounded(process.StandardError, 1000);
+            string stdout = ReadLineBounded(stdoutLine.Task, 3000);
+            string stderr = ReadLineBounded(stderrLine.Task, 1000);
             int exitCode = process.ExitCode;
             process.Dispose();
             // An empty reply includes stderr in the message so the helper's error text is not
@@ -250,14 +258,13 @@ namespace NortaFen
         }
 
         /// <summary>
-        /// Reads with a time limit by running ReadLine on a pool thread. Returns an empty string on
-        /// timeout, end of stream or error; a timed-out read stays pending on that thread.
+        /// Waits with a time limit for a line that the process's reader delivers. Returns an empty
+        /// string on timeout, end of stream or error.
         /// </summary>
-        private static string ReadLineBounded(StreamReader reader, int timeoutMs)
+        private static string ReadLineBounded(Task<string> task, int timeoutMs)
         {
             try
             {
-                Task<string> task = Task.Run(delegate { return reader.ReadLine(); });
                 if (task.Wait(timeoutMs))
                     return task.Result ?? "";
             }

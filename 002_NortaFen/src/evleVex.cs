@@ -354,7 +354,9 @@ namespace NortaFen
                     if (uniqueAll.Count > 0) dns.Add("{\"domain_suffix\":" + JsonArray(uniqueAll) + ",\"action\":\"route\",\"server\":\"wg-dns\"}");
                     string wgDns = string.IsNullOrWhiteSpace(wg.dns) ? "{\"type\":\"local\",\"tag\":\"wg-dns\"}" :
                         "{\"type\":\"udp\",\"tag\":\"wg-dns\",\"server\":" + Q(wg.dns) + ",\"detour\":\"wg-out\"}";
-                    dnsServers = wgDns + "," + localDns;
+                    // The selective SSH route rules still resolve through selected-resolver, so
+                    // that server is defined here as well.
+                    dnsServers = wgDns + "," + localDns + (selectiveTun && sshAvailable ? ",{\"type\":\"https\",\"tag\":\"selected-resolver\",\"server\":\"1.1.1.1\",\"tls\":{\"server_name\":\"cloudflare-dns.com\"},\"detour\":" + Q(webTag) + "}" : "");
                 }
                 else if (selectiveTun)
                 {

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Threading;
 using System.Threading.Tasks;
 using NortaFen;
 using Xunit;
@@ -54,6 +56,58 @@ namespace Client.Tests
             finally
             {
                 Env.Core("shutdown");
+            }
+        }
+
+        [Fact]
+        public void AutoReconnectGivesWayToAnotherConnectAndLeavesItsGuardSet()
+        {
+            using (var plane = new ControlPlane())
+            using (var host = new FormHost(false))
+            {
+                host.Run(f => { Priv.Set(f, "profile", TestData.Profile()); Priv.Set(f, "connectInProgress", true); return null; });
+                var reconnect = (Task<bool>)host.Run(f => Priv.Call(f, "AutoReconnectAsync", CancellationToken.None));
+                Assert.False(reconnect.Result);
+                Assert.Contains("Соединение уже устанавливается", host.Log);
+                Assert.True((bool)host.Run(f => Priv.Get(f, "connectInProgress")));
+            }
+        }
+
+        [Fact]
+        public void HelperOutputBeyondAPipeBufferIsDrainedWhileItRuns()
+        {
+            string helper = Path.Combine(Path.GetTempPath(), "evlevex-noisy-helper.sh");
+            File.WriteAllText(helper, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' x >&2\necho '{\"ok\":true,\"running\":false,\"message\":\"noisy\"}'\n");
+            Process.Start("chmod", "+x " + helper).WaitForExit();
+            Environment.SetEnvironmentVariable("EVLEVEX_CORE_HELPER", helper);
+            try
+            {
+                PersistentCoreStatus status = new PersistentCoreClient(Env.BinDir).Status();
+                Assert.True(status.ok);
+                Assert.Equal("noisy", status.message);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("EVLEVEX_CORE_HELPER", Env.CoreExe);
+            }
+        }
+
+        [Fact]
+        public void WireGuardConfigDefinesTheResolverItsSelectiveRoutesName()
+        {
+            using (var host = new FormHost(false))
+            {
+                string config = (string)host.Run(f =>
+                {
+                    Profile profile = TestData.Profile();
+                    profile.wireguard = new WireGuardProfile { server = "127.0.0.1", port = 51820, privateKey = "wg-key", peerPublicKey = "wg-peer", address = "10.7.0.2/32" };
+                    Priv.Set(f, "profile", profile);
+                    ((Settings)Priv.Get(f, "settings")).wireguardEnabled = true;
+                    return Priv.Call(f, "BuildConfig");
+                });
+                Assert.Contains("\"action\":\"resolve\",\"server\":\"selected-resolver\"", config);
+                Assert.Contains("\"tag\":\"selected-resolver\"", config);
+                Assert.Contains("\"tag\":\"wg-dns\"", config);
             }
         }
 
