@@ -131,7 +131,7 @@ namespace NortaFen
                 coreJob.Add(process);
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
-                if (!await WaitForXrayPortAsync(port, process, 8000)) throw new TimeoutException("временный sing-box не открыл порт " + port);
+                if (!await WaitForCorePortAsync(port, process, 8000)) throw new TimeoutException("временный sing-box не открыл порт " + port);
                 report.AppendLine(label + ": " + await ProbeHttpAsync("https://cloudflare-dns.com/cdn-cgi/trace", 16, "http://127.0.0.1:" + port, new[] { "ip=" }));
             }
             catch (Exception ex)

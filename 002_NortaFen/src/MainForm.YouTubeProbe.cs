@@ -12,7 +12,7 @@ namespace NortaFen
 {
     internal sealed partial class MainForm : Form
     {
-        private static async Task<bool> WaitForXrayPortAsync(int port, Process process, int timeoutMs)
+        private static async Task<bool> WaitForCorePortAsync(int port, Process process, int timeoutMs)
         {
             DateTime deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             while (DateTime.UtcNow < deadline)
