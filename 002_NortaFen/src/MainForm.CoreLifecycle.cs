@@ -248,10 +248,10 @@ namespace NortaFen
                 }
 
                 failures++;
-                Append("WARN LINK • HEALTH CHECK • transport endpoint or ordinary DNS failed (" + failures + " of " + 3 + ").");
+                Append("WARN LINK • HEALTH CHECK • transport endpoint or ordinary DNS failed (" + failures + " of " + HealthMaxFailures + ").");
                 // Only three consecutive failures start a reconnect; any healthy check resets the
                 // count.
-                if (failures < 3)
+                if (failures < HealthMaxFailures)
                 {
                     continue;
                 }

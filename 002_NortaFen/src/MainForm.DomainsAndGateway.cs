@@ -129,7 +129,7 @@ namespace NortaFen
                 int confirmations = 0;
                 while (!token.IsCancellationRequested && !isExiting && corporateGatewayMode)
                 {
-                    try { await Task.Delay(15000, token); }
+                    try { await Task.Delay(CorporateGatewayCheckIntervalMs, token); }
                     catch (OperationCanceledException) { break; }
                     // State can change during the 15 s wait, so it is checked again before
                     // probing.

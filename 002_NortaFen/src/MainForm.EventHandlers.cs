@@ -281,7 +281,7 @@ namespace NortaFen
                 // Limits gateway discovery to once every 15 seconds, not once per tick.
                 if (DateTime.UtcNow >= nextCorporateGatewayDiscoveryUtc)
                 {
-                    nextCorporateGatewayDiscoveryUtc = DateTime.UtcNow.AddMilliseconds(15000);
+                    nextCorporateGatewayDiscoveryUtc = DateTime.UtcNow.AddMilliseconds(CorporateGatewayCheckIntervalMs);
                     if (FindConfiguredManagedGateway() != null && await TryEnterCorporateGatewayModeAsync("обнаружен во время работы клиента"))
                         return;
                 }

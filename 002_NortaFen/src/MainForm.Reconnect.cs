@@ -24,7 +24,7 @@ namespace NortaFen
             int attempt = 0;
             // The first wait is 15 s. It doubles on each failed attempt to a 300 s cap: 15, 30,
             // 60, 120, then ReconnectCooldownDelayMs from attempt 5 on.
-            int delay = 15000;
+            int delay = ReconnectInitialDelayMs;
             try
             {
                 while (!token.IsCancellationRequested && !manualDisconnect && !isExiting)
@@ -61,9 +61,9 @@ namespace NortaFen
                             {
                                 delay = ReconnectCooldownDelayMs;
                             }
-                            else if (delay < 300000)
+                            else if (delay < ReconnectMaxDelayMs)
                             {
-                                delay = Math.Min(delay * 2, 300000);
+                                delay = Math.Min(delay * 2, ReconnectMaxDelayMs);
                             }
                             // If no endpoint is found, the loop retries without touching the core
                             // and without logging an error.
@@ -145,9 +145,9 @@ namespace NortaFen
                         {
                             delay = ReconnectCooldownDelayMs;
                         }
-                        else if (delay < 300000)
+                        else if (delay < ReconnectMaxDelayMs)
                         {
-                            delay = Math.Min(delay * 2, 300000);
+                            delay = Math.Min(delay * 2, ReconnectMaxDelayMs);
                         }
                     }
                 }
