@@ -6,19 +6,19 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 ROOT="$PWD"
-CORE_DIR="$ROOT/001_NortaFenCore/bin/Release/net10.0"
-CLIENT_DIR="$ROOT/002_NortaFen/bin/Release/net48"
+CORE_DIR="$ROOT/NortaFen.Core/bin/Release/net10.0"
+CLIENT_DIR="$ROOT/NortaFen/bin/Release/net48"
 XUNIT_CONSOLE="$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 
 build_core() {
-    dotnet build -c Release -v q -nologo -clp:NoSummary 001_NortaFenCore/evleVexCore.csproj >&2
+    dotnet build -c Release -v q -nologo -clp:NoSummary NortaFen.Core/evleVexCore.csproj >&2
     install -m 755 stubs/sing-box/sing-box.py "$CORE_DIR/sing-box.exe"
 }
 
 build_client() {
     gcc -shared -fPIC -O2 -o stubs/win32/libkernel32.so stubs/win32/win32.c
     cp stubs/win32/libkernel32.so stubs/win32/libuser32.so
-    dotnet build -c Release -v q -nologo -clp:NoSummary "${1:-002_NortaFen/evleVex.csproj}" >&2
+    dotnet build -c Release -v q -nologo -clp:NoSummary "${1:-NortaFen/evleVex.csproj}" >&2
 }
 
 export EVLEVEX_CORE_HELPER="$CORE_DIR/evleVexCore"

@@ -22,7 +22,7 @@ namespace Client.Tests
     {
         internal static readonly string Root = FindRoot();
         internal static readonly string BinDir = AppDomain.CurrentDomain.BaseDirectory;
-        internal static readonly string CoreExe = Path.Combine(Root, "001_NortaFenCore", "bin", "Release", "net10.0", "evleVexCore");
+        internal static readonly string CoreExe = Path.Combine(Root, "NortaFen.Core", "bin", "Release", "net10.0", "evleVexCore");
 
         static Env()
         {

@@ -19,7 +19,7 @@ namespace Core.Tests
     {
         private static readonly string Root = FindRoot();
         private static readonly string CoreDirectory = Path.GetDirectoryName(typeof(CoreCommandTests).Assembly.Location)
-            .Replace(Path.Combine("tests", "Core.Tests"), "001_NortaFenCore");
+            .Replace(Path.Combine("tests", "Core.Tests"), "NortaFen.Core");
         private readonly string dataHome = Directory.CreateTempSubdirectory("evlevex-core-").FullName;
         private readonly int clashPort = FreePort();
 
