@@ -50,7 +50,7 @@ namespace Client.Tests
             var start = new ProcessStartInfo(CoreExe, arguments) { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = System.Text.Encoding.UTF8 };
             using (Process process = Process.Start(start))
             {
-                // A server that this command starts inherits stdout, so only the reply line is read.
+                // Only the reply line is read.
                 string line = process.StandardOutput.ReadLine();
                 process.WaitForExit(20000);
                 return line;
@@ -190,7 +190,10 @@ namespace Client.Tests
             Run(f =>
             {
                 Priv.Set(f, "isExiting", true);
+                // A form never shown gets no FormClosing: its exit path is run directly, or its timers would go on
+                // ticking on the UI thread for the rest of the run.
                 if (shown) f.Close();
+                else Priv.Call(f, "OnMainFormClosing", f, new FormClosingEventArgs(CloseReason.ApplicationExitCall, false));
                 ((NotifyIcon)Priv.Get(f, "tray")).Dispose();
                 f.Dispose();
                 return null;
