@@ -139,10 +139,11 @@ namespace Core.Tests
             start.Environment["XDG_DATA_HOME"] = dataHome;
             using (var process = Process.Start(start))
             {
-                // The server the command starts inherits stdout, so only the one reply line is read.
-                string line = process.StandardOutput.ReadLine();
+                // The output is read to its end, as a caller may: a server the command starts holds none of it.
+                var output = process.StandardOutput.ReadToEndAsync();
+                Assert.True(output.Wait(20000), "the command's output stayed open");
                 Assert.True(process.WaitForExit(20000));
-                return (process.ExitCode, JsonDocument.Parse(line).RootElement.Clone());
+                return (process.ExitCode, JsonDocument.Parse(output.Result).RootElement.Clone());
             }
         }
 
